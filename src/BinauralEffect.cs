@@ -1,3 +1,4 @@
+using Elements.Core;
 using SteamAudio;
 
 namespace Awwdio;
@@ -31,6 +32,46 @@ internal class BinauralEffect : IDisposable
     {
         ListenerContext = listenerContext;
         this.effect = effect;
+    }
+
+    /// <summary>
+    /// Spatializes the interleaved stereo frame in place, from the direction of the output as the
+    /// listener faces. Left as it is while Steam Audio is not ready.
+    /// </summary>
+    /// <param name="buffer">The frame to spatialize</param>
+    public void Spatialize(float[] buffer)
+    {
+        if (!SteamAudio.IsReady)
+            return;
+
+        var pool = SteamAudio.BufferPool;
+        var input = pool.BorrowStereoBuffer();
+        var mono = pool.BorrowMonoBuffer();
+        var output = pool.BorrowStereoBuffer();
+
+        IPL.AudioBufferDeinterleave(SteamAudio.Context, buffer, ref input);
+        IPL.AudioBufferDownmix(SteamAudio.Context, ref input, ref mono);
+
+        var offset = Output.Transform.position - Listener.Transform.position;
+        // An output at the listener's position counts as straight ahead.
+        var direction = offset.Magnitude > 0f
+            ? Listener.Transform.rotation.Inverted * offset.Normalized
+            : new float3(0f, 0f, 1f);
+
+        var parameters = new IPL.BinauralEffectParams
+        {
+            Direction = new IPL.Vector3(direction.x, direction.y, direction.z),
+            Interpolation = IPL.HrtfInterpolation.Nearest,
+            SpatialBlend = Output.SpatialBlend,
+            Hrtf = SteamAudio.HRTF
+        };
+
+        IPL.BinauralEffectApply(effect, ref parameters, ref mono, ref output);
+        IPL.AudioBufferInterleave(SteamAudio.Context, ref output, buffer);
+
+        pool.ReturnStereoBuffer(input);
+        pool.ReturnMonoBuffer(mono);
+        pool.ReturnStereoBuffer(output);
     }
 
     /// <inheritdoc/>
