@@ -18,11 +18,6 @@ public interface IChanges<TChange> where TChange : struct
 public class ChangesBatch
 {
     /// <summary>
-    /// The space this batch changes
-    /// </summary>
-    public AudioSpace Space { get; private set; }
-
-    /// <summary>
     /// The simulator's <see cref="AudioSimulator.DSP_Time"/> when the batch was begun
     /// </summary>
     public DateTime Timestamp { get; private set; }
@@ -31,7 +26,6 @@ public class ChangesBatch
 
     internal ChangesBatch(AudioSpace space)
     {
-        Space = space;
         Timestamp = new DateTime((long)(space.System.DSP_Time * TimeSpan.TicksPerSecond));
     }
 

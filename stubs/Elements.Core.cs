@@ -33,8 +33,6 @@ public readonly struct float3(float x, float y, float z)
     public static float3 operator -(float3 a, float3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static float3 operator *(float3 a, float s) => new(a.x * s, a.y * s, a.z * s);
     public static float3 operator /(float3 a, float s) => new(a.x / s, a.y / s, a.z / s);
-
-    public override string ToString() => $"[{x}; {y}; {z}]";
 }
 
 /// <summary>

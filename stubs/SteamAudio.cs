@@ -20,9 +20,9 @@ public static unsafe class IPL
     public readonly record struct BinauralEffect(nint Handle, int FrameSize);
 
     public enum LogLevel { Info, Warning, Error, Debug }
-    public enum HrtfType { Default, Sofa }
-    public enum HrtfNormType { None, Rms }
-    public enum HrtfInterpolation { Nearest, Bilinear }
+    public enum HrtfType { Default }
+    public enum HrtfNormType { Rms }
+    public enum HrtfInterpolation { Nearest }
 
     public delegate void LogCallback(LogLevel level, string message);
 
