@@ -44,9 +44,9 @@ internal class AudioOutputListenerContext : IDisposable
             var distance = MathX.Distance(Listener.Transform.position, Output.Transform.position);
             if(lastDistance != null)
             {
-                var spans = (Space.LatestIntegratedChangeTimestamp - lastTimestamp!.Value).TotalSeconds;
+                var elapsedSeconds = (Space.LatestIntegratedChangeTimestamp - lastTimestamp!.Value).TotalSeconds;
                 // Positive when the source and listener approach, which raises the pitch.
-                Velocity = (float)((lastDistance.Value - distance) / spans);
+                Velocity = (float)((lastDistance.Value - distance) / elapsedSeconds);
             }
             else
             {
@@ -100,21 +100,21 @@ internal class AudioOutputListenerContext : IDisposable
 
                 bufferPitcher.ApplyShift(output);
 
-                float stepA = 1f / output.Length;
+                float fadeStep = 1f / output.Length;
 
                 // cross fade logic
                 if (activatingPitchShift)
                 {
                     for (int i = 0; i < output.Length; i++)
                     {
-                        output[i] = unprocessed[i].LerpTo(output[i], i * stepA);
+                        output[i] = unprocessed[i].LerpTo(output[i], i * fadeStep);
                     }
                 }
                 else
                 {
                     for (int i = 0; i < output.Length; i++)
                     {
-                        output[i] = output[i].LerpTo(unprocessed[i], i * stepA);
+                        output[i] = output[i].LerpTo(unprocessed[i], i * fadeStep);
                     }
                 }
             }
@@ -161,7 +161,7 @@ internal class AudioOutputListenerContext : IDisposable
         }
         else
         {
-            mixer!.ConsumeAndMix(Listener, buffer);
+            mixer.ConsumeAndMix(Listener, buffer);
         }
     }
 
