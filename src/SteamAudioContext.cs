@@ -81,14 +81,14 @@ internal class SteamAudioContext
             FrameSize = System.FrameSize
         };
 
-        var params_ = new IPL.HrtfSettings()
+        var hrtfSettings = new IPL.HrtfSettings()
         {
             Type = IPL.HrtfType.Default,
             Volume = 1f,
             NormType = IPL.HrtfNormType.Rms
         };
 
-        IPL.HrtfCreate(context, ref audioSettings, ref params_, ref hrtf);
+        IPL.HrtfCreate(context, ref audioSettings, ref hrtfSettings, ref hrtf);
     }
 
     /// <summary>
@@ -116,13 +116,13 @@ internal class SteamAudioContext
         switch (level)
         {
             case IPL.LogLevel.Info:
-                UniLog.Log($"[SteamAudio] " + message);
+                UniLog.Log("[SteamAudio] " + message);
                 break;
             case IPL.LogLevel.Warning:
-                UniLog.Warning($"[SteamAudio] " + message);
+                UniLog.Warning("[SteamAudio] " + message);
                 break;
             case IPL.LogLevel.Error:
-                UniLog.Error($"[SteamAudio] " + message);
+                UniLog.Error("[SteamAudio] " + message);
                 break;
         }
     }
